@@ -7,7 +7,7 @@ namespace CMS1500Windows
     internal sealed class RegistrationService
     {
         private const string RegistryPath = @"SOFTWARE\Lanreria\CMS1500 837P v1";
-        private const string Suffix = "cms";
+        private const string PasscodePrefix = "cms";
         private const string TrialCountValue = "837P Trial Files Created";
         public const int TrialFileLimit = 10;
 
@@ -181,7 +181,7 @@ namespace CMS1500Windows
         private bool IsValidStoredPasscode(string passcode, string userId)
         {
             if (string.IsNullOrWhiteSpace(passcode) || passcode.Length < 9 || userId.Length != 6) return false;
-            string prefix = Suffix + Scramble(userId);
+            string prefix = PasscodePrefix + Scramble(userId);
             return string.Equals(passcode.Substring(0, 9), prefix, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -326,7 +326,7 @@ namespace CMS1500Windows
                 return false;
             }
 
-            string expectedPrefix = Suffix + Scramble(userId);
+            string expectedPrefix = PasscodePrefix + Scramble(userId);
             if (!string.Equals(prefix, expectedPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 error = "The registration passcode does not match this User ID.";
@@ -334,7 +334,7 @@ namespace CMS1500Windows
             }
 
             string newUserId = NewUserIdDifferentFrom(userId);
-            string newPasscode = Suffix + Scramble(newUserId) + monthSuffix;
+            string newPasscode = PasscodePrefix + Scramble(newUserId) + monthSuffix;
             WriteLegacyCString("User String", newUserId);
             WriteString("Passcode", newPasscode);
             WriteLegacyCString("Purchase Date", EncodeDate(DateTime.Today));
