@@ -30,7 +30,7 @@ namespace CMS1500Windows
         {
             object raw = ReadRaw(name);
             if (raw is int) return Math.Max(0, (int)raw);
-            if (raw is long) return (int)Math.Max(0L, Math.Min((long)int.MaxValue, (long)raw));
+            if (raw is long) return (int)Math.Max(0L, Math.Min(int.MaxValue, (long)raw));
             int parsed;
             if (raw != null && int.TryParse(raw.ToString(), out parsed)) return Math.Max(0, parsed);
             return Math.Max(0, defaultValue);
@@ -67,8 +67,7 @@ namespace CMS1500Windows
 
         private void WriteLegacyCString(string name, string value)
         {
-            string text = value ?? "";
-            byte[] ansi = Encoding.Default.GetBytes(text);
+            byte[] ansi = Encoding.Default.GetBytes(value ?? "");
             if (ansi.Length > 254) throw new InvalidOperationException("Legacy registration value is too long.");
             byte[] bytes = new byte[ansi.Length + 1];
             bytes[0] = (byte)ansi.Length;
